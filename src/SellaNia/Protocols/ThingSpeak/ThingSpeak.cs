@@ -13,9 +13,10 @@ namespace SellaNia.Protocols.ThingSpeak
     public static class ThingSpeak
     {
         /// <summary>
-        /// Every request path below is appended to this root, so it must keep its trailing slash.
+        /// Every request path below is appended to this root, so it must keep its trailing slash;
+        /// the setting THINGSPEAK_URL, when given, replaces it and must end in a slash too.
         /// </summary>
-        private const string BaseUrl = "https://api.thingspeak.com/";
+        private static string BaseUrl => Environment.GetEnvironmentVariable("THINGSPEAK_URL") ?? "https://api.thingspeak.com/";
 
         /// <summary>
         /// POST data to ThingSpeak.
