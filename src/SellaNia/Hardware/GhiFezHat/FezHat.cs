@@ -21,6 +21,8 @@ namespace SellaNia.Hardware.GhiFezHat
     {
         private const int AdcAddress = 0x48;
         private const int LightSensorChannel = 5;
+        // Single-ended conversion with the converter on; the channel bits are (ch >> 1) | ((ch & 1) << 2).
+        private const byte LightSensorCommand = 0x80 | ((LightSensorChannel >> 1) | ((LightSensorChannel & 1) << 2)) << 4 | 0x04;
 
         private const int PwmAddress = 0x7F;
         private const int PwmOutputEnablePin = 13;
@@ -68,10 +70,8 @@ namespace SellaNia.Hardware.GhiFezHat
         /// </summary>
         public double GetLightLevel()
         {
-            // Single-ended conversion with the converter on; the channel bits are (ch >> 1) | ((ch & 1) << 2).
-            var command = (byte)(0x80 | ((LightSensorChannel >> 1) | ((LightSensorChannel & 1) << 2)) << 4 | 0x04);
             var value = new byte[1];
-            _adc.WriteRead(new[] { command }, value);
+            _adc.WriteRead(new[] { LightSensorCommand }, value);
             return value[0] / 255.0;
         }
 
