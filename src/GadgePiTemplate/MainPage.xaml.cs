@@ -37,13 +37,16 @@ namespace GadgePiTemplate
             this.InitializeComponent();
 
             // Must run before the control loop starts, because the loop and the lamp use _theHat
-            // directly.
+            // directly; without a board the loop is not started.
             InitializeHat();
 
             // The control loop runs on a thread-pool thread, and the loop below refreshes the
             // screen through the dispatcher, because text blocks may only be touched on the UI
             // thread.
-            RunAsynchronously(RunMyProgram);
+            if (_theHat != null)
+            {
+                RunAsynchronously(RunMyProgram);
+            }
 
             _ = Task.Run(async () =>
             {
@@ -91,11 +94,16 @@ namespace GadgePiTemplate
                 // times seconds.
                 _pidIntegral += e * 0.1;
 
-                // Only the upper bound is capped; a sustained negative error lets the integral
-                // fall without limit, and it must climb back before the lamp turns on again.
+                // The integral is capped at both ends; below 0 it could only keep the lamp off
+                // longer once the light falls under the target again.
                 if (_pidIntegral > 10)
                 {
                     _pidIntegral = 10;
+                }
+
+                if (_pidIntegral < 0)
+                {
+                    _pidIntegral = 0;
                 }
 
                 // Example with P = I = 0.5: error 0.2 and integral 1.0 give 0.1 + 0.5 = 0.6.
@@ -124,8 +132,15 @@ namespace GadgePiTemplate
                 Sleep(10000);
 
                 // An empty reply means the queue holds no command, and the target is left
-                // unchanged.
-                var talkBackCommand = ThingSpeak.RetrieveTalkBackCommand("YOUR_TALKBACK_ID", "YOUR_TALKBACK_API_KEY").Trim();
+                // unchanged; so does a failed request, which is tried again after 10 seconds.
+                var talkBackCommand = "";
+                try
+                {
+                    talkBackCommand = ThingSpeak.RetrieveTalkBackCommand("YOUR_TALKBACK_ID", "YOUR_TALKBACK_API_KEY").Trim();
+                }
+                catch (Exception)
+                {
+                }
 
                 if (talkBackCommand == "")
                 {
@@ -169,14 +184,15 @@ namespace GadgePiTemplate
             try
             {
                 // Waits synchronously for the board to open; if creation throws, the error is
-                // swallowed and _theHat stays null.
+                // shown and _theHat stays null.
                 Task.Run(async () =>
                 {
                     _theHat = await FezHat.CreateAsync();
                 }).Wait();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _ = new MessageDialog("The FEZ HAT could not be opened: " + ex.GetBaseException().Message).ShowAsync();
             }
         }
 
@@ -236,11 +252,11 @@ namespace GadgePiTemplate
                         // 100 steps, roughly 3.3 seconds.
                         if (Math.Abs(_targetIntensity - _actualIntensity) > 0.0001)
                         {
-                            // The 0.0001 tolerance is smaller than the 0.01 step, so a target not
-                            // on the 0.01 grid leaves the value stepping back and forth around it.
+                            // The last step is shortened to land on the target, so a target not on
+                            // the 0.01 grid is reached instead of stepped around.
                             var sign = _actualIntensity - _targetIntensity < 0 ? 1 : -1;
 
-                            _actualIntensity += sign * 0.01;
+                            _actualIntensity += sign * Math.Min(0.01, Math.Abs(_targetIntensity - _actualIntensity));
 
                             if (_actualIntensity < 0)
                             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using SellaNia.Protocols.ThingSpeak;
 using Stubs;
 using Xunit;
@@ -29,6 +30,32 @@ namespace GadgePiTemplate.Tests
             Assert.Equal(new Dictionary<string, string> { ["field1"] = "a&b=c d", ["field3"] = "0.5" }, entries[0]);
             Assert.Equal(new Dictionary<string, string> { ["field8"] = "x" }, entries[1]);
             Assert.Equal(2, entries.Count);
+        }
+
+        [Fact]
+        public void PostFeed_CalledOnABlockedUiThread_Returns()
+        {
+            _server.AddChannel("WRITEKEY");
+            var entryId = 0;
+            var uiThread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedUiThreadContext());
+                entryId = ThingSpeak.PostFeed("WRITEKEY", "1");
+            }) { IsBackground = true };
+
+            uiThread.Start();
+
+            Assert.True(uiThread.Join(TimeSpan.FromSeconds(10)));
+            Assert.Equal(1, entryId);
+        }
+
+        // Like a UI thread's, this context runs what is posted to it only on its own thread, which is
+        // blocked in the call, so nothing posted ever runs.
+        private sealed class BlockedUiThreadContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+            }
         }
 
         [Fact]

@@ -67,13 +67,19 @@ namespace SellaNia.Protocols.ThingSpeak
             var sBuffer = "";
             try
             {
-                // A failure while reading the body is swallowed and leaves the buffer empty, which
-                // then fails to parse and is reported as an IOException.
+                // A failure while reading the body is reported as an IOException holding its cause.
                 sBuffer = ReadStreamAsString(response.GetResponseStream()).Result;
             }
             catch (Exception ex)
             {
-                
+                throw new IOException(
+                    "An network-related error occured in the ThingSpeak API Post method.  Please check the inner exception",
+                    ex);
+            }
+            finally
+            {
+                // Releases the connection along with the response stream.
+                response.Dispose();
             }
 
             
@@ -175,6 +181,10 @@ namespace SellaNia.Protocols.ThingSpeak
                     "An network-related error occured in the ThingSpeak API Post method.  Please check the inner exception",
                     ex);
             }
+            finally
+            {
+                response.Dispose();
+            }
         }
 
         /// <summary>
@@ -189,7 +199,8 @@ namespace SellaNia.Protocols.ThingSpeak
             int subCount;
             do
             {
-                await Task.Delay(TimeSpan.FromMilliseconds(10));
+                // Resumes on the thread pool, since PostFeed blocks its calling thread on the result.
+                await Task.Delay(TimeSpan.FromMilliseconds(10)).ConfigureAwait(false);
                 subCount = stream.Read(data, count, data.Length - count);
                 count += subCount;
             } while (subCount > 0);
