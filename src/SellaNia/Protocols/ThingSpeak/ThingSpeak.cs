@@ -58,9 +58,7 @@ namespace SellaNia.Protocols.ThingSpeak
             if (field8 != string.Empty)
                 requestUrl = requestUrl + "&field8=" + Uri.EscapeDataString(field8);
 
-            var address = BaseUrl + requestUrl;
-
-            var request = (HttpWebRequest) WebRequest.Create(address);
+            var request = (HttpWebRequest) WebRequest.Create(BaseUrl + requestUrl);
             // Blocking on .Result makes this method synchronous; a failed request surfaces as an
             // AggregateException from this line, not as the IOException below.
             var response = request.GetResponseAsync().Result;
@@ -89,7 +87,7 @@ namespace SellaNia.Protocols.ThingSpeak
                 // body, is rethrown with that text in the message.
                 return int.Parse(sBuffer);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw new IOException("The ThingSpeak server returned an error message : " + sBuffer);
             }
